@@ -83,9 +83,10 @@ namespace ValheimHostileBarrier
         [HarmonyPatch(typeof(Projectile), "FixedUpdate")]
         public static class Patch_Projectile_FixedUpdate
         {
-            public static void Postfix(Projectile __instance)
+            public static void Postfix(Projectile __instance, Character ___m_owner)
             {
-                if (__instance == null) return;
+                // Projectiles of players, tamed creatures and the Players faction are left alone.
+                if (__instance == null || (___m_owner != null && (___m_owner.IsPlayer() || ___m_owner.IsTamed() || ___m_owner.m_faction == Character.Faction.Players))) return;
                 FieldInfo listField = typeof(PrivateArea).GetField("m_allAreas", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
                 if (listField == null) return;
 

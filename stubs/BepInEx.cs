@@ -1,5 +1,5 @@
 // Stand-in for the BepInEx mod loader's plug-in API: only the members the plug-in calls. There is no
-// chainloader: the process and dependency attributes are declarations only.
+// chainloader.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -76,7 +76,7 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    // A plug-in's settings file: "[Section]" lines, then "## description" and "Key = value" lines.
+    // A plug-in's settings file of "[Section]", "## description" and "Key = value" lines.
     public class ConfigFile
     {
         private readonly string m_path;

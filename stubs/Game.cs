@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-// The id of a networked object.
 public readonly record struct ZDOID(long m_id);
 
 public class ZNetView : MonoBehaviour
@@ -21,7 +20,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => m_valid;
 
-    // Removes the networked object; the view is left invalid.
     public void Destroy()
     {
         m_valid = false;
@@ -42,7 +40,6 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => m_prefabs.Find(prefab => prefab.name == name);
 }
 
-// The ward.
 public class PrivateArea : MonoBehaviour
 {
     public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
@@ -63,6 +60,8 @@ public class PrivateArea : MonoBehaviour
 
 public class Projectile : MonoBehaviour
 {
+    public Character m_owner;
+
     // Patched by the plug-in, so never inlined.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate()

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: a plain host with only the members that the plug-in and its host
-// call. Nothing runs by itself: AddComponent calls Awake, and the host advances Time.time and ticks.
+// Stand-in for the Unity engine, with only the members that the plug-in and its host call. Nothing
+// runs by itself: AddComponent calls Awake; the host advances Time.time and ticks.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -12,7 +12,7 @@ namespace UnityEngine
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent)
         {
-            GameObject clone = new GameObject(original.name + "(Clone)");
+            GameObject clone = new GameObject(original.name);
             clone.transform.position = position;
             clone.transform.SetParent(parent);
             return clone;

@@ -71,6 +71,7 @@ public class WardBarrierTests
     {
         PrivateArea ward = Ward();
         Projectile arrow = Spawn<Projectile>(5f);
+        arrow.m_owner = Spawn<Character>(30f);
         ZNetView view = arrow.gameObject.AddComponent<ZNetView>();
         arrow.FixedUpdate();
         Assert.False(view.IsValid());
@@ -112,13 +113,16 @@ public class WardBarrierTests
     [InlineData(true, false, Character.Faction.Monsters)]
     [InlineData(false, true, Character.Faction.Monsters)]
     [InlineData(false, false, Character.Faction.Players)]
-    public void PlayersTamedCreaturesAndThePlayersFactionAreLeftAlone(bool player, bool tamed, Character.Faction faction)
+    public void PlayersTamedCreaturesThePlayersFactionAndTheirProjectilesAreLeftAlone(bool player, bool tamed, Character.Faction faction)
     {
         PrivateArea ward = Ward();
         Character creature = player ? Spawn<Player>(2f) : Spawn<Character>(2f);
         creature.m_tamed = tamed;
         creature.m_faction = faction;
         creature.CustomFixedUpdate(0.02f);
+        Projectile arrow = Spawn<Projectile>(2f);
+        arrow.m_owner = creature;
+        arrow.FixedUpdate();
         Assert.Equal(2f, creature.transform.position.x);
         Assert.Equal(0, ward.m_flashCount);
     }
