@@ -128,7 +128,7 @@ namespace ValheimHostileBarrier
         }
 
         [HarmonyPatch(typeof(Character), "CustomFixedUpdate")]
-        public static class Patch_Character_FixedUpdate
+        public static class Patch_Character_CustomFixedUpdate
         {
             public static void Postfix(Character __instance, float dt)
             {
